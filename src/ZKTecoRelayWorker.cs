@@ -31,13 +31,16 @@ public sealed class LocalDeviceSource : IDeviceSource
     public string FixHint => "Fix SerialNumber or IpAddress under RelayWorker:Devices in appsettings.";
 
     public Task<DeviceSnapshot> GetAsync(CancellationToken cancellationToken)
+        => Task.FromResult(Snapshot(_options.CurrentValue));
+
+    // Enabled devices only, polled at least every 10 s (the cloud's relay config too).
+    internal static DeviceSnapshot Snapshot(RelayWorkerOptions o)
     {
-        var o = _options.CurrentValue;
         var devices = new List<BridgeDeviceOptions>();
         devices.AddRange(o.Devices.Where(x => x.Enabled));
-        return Task.FromResult(new DeviceSnapshot(
+        return new DeviceSnapshot(
             new ReadOnlyListAdapter<BridgeDeviceOptions>(devices),
-            TimeSpan.FromSeconds(Math.Max(10, o.DevicePollIntervalSeconds))));
+            TimeSpan.FromSeconds(Math.Max(10, o.DevicePollIntervalSeconds)));
     }
 }
 
