@@ -34,9 +34,12 @@ public sealed class CloudDeviceSource : IDeviceSource
             using var response = await _http.SendAsync(request, cancellationToken);
             response.EnsureSuccessStatusCode();
             json = await response.Content.ReadAsStringAsync(cancellationToken);
+            // Only a config that parses replaces the cached one.
+            _ = JsonSerializer.Deserialize<RelayWorkerOptions>(json, JsonSerializerOptions.Web)
+                ?? throw new JsonException("The relay config is empty.");
             _cache.Save(relayKey, json);
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException
+        catch (Exception ex) when (ex is HttpRequestException or JsonException or TaskCanceledException
                                        && !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning("Could not fetch the relay config ({Error}) - using the cached one, if any.", ex.Message);

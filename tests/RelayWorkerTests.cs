@@ -29,11 +29,12 @@ public class RelayWorkerTests
     }
 
     [Theory]
-    [InlineData(HttpStatusCode.OK, 1, 10)]
-    [InlineData(HttpStatusCode.Unauthorized, 0, 30)]
-    public async Task CloudSourceReadsTheRelayConfigForItsKey(HttpStatusCode status, int devices, int seconds)
+    [InlineData(HttpStatusCode.OK, Config, 1, 10)]
+    [InlineData(HttpStatusCode.OK, "null", 0, 30)]
+    [InlineData(HttpStatusCode.Unauthorized, Config, 0, 30)]
+    public async Task CloudSourceReadsTheRelayConfigForItsKey(HttpStatusCode status, string body, int devices, int seconds)
     {
-        var handler = new FakeServer(status);
+        var handler = new FakeServer(status, body);
         var source = new CloudDeviceSource(new HttpClient(handler) { BaseAddress = new Uri("http://hcm.test/") },
             Cache(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dat")),
             Options.Create(new RelayWorkerOptions { RelayKey = "key-1" }), NullLogger<CloudDeviceSource>.Instance);
@@ -85,14 +86,14 @@ public class RelayWorkerTests
         cache.Delete();
     }
 
-    private sealed class FakeServer(HttpStatusCode status) : HttpMessageHandler
+    private sealed class FakeServer(HttpStatusCode status, string body) : HttpMessageHandler
     {
         public HttpRequestMessage? Request { get; private set; }
 
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             Request = request;
-            return Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(Config) });
+            return Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(body) });
         }
     }
 }
