@@ -1,5 +1,3 @@
-using System.Collections.ObjectModel;
-
 namespace GarnoTra.ZKTecoRelayWorker;
 
 /// Settings under RelayWorker in appsettings.json; also the shape of the relay config the cloud returns.
@@ -27,8 +25,6 @@ public interface IDeviceSource
 
     Task<DeviceSnapshot> GetAsync(CancellationToken cancellationToken);
 }
-
-public sealed class ReadOnlyListAdapter<T>(IList<T> list) : ReadOnlyCollection<T>(list);
 
 public static class DeviceStateStore
 {

@@ -1,5 +1,6 @@
 using System.Net.Sockets;
 using System.Collections.Concurrent;
+using System.Collections.ObjectModel;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -39,7 +40,7 @@ public sealed class LocalDeviceSource : IDeviceSource
         var devices = new List<BridgeDeviceOptions>();
         devices.AddRange(o.Devices.Where(x => x.Enabled));
         return new DeviceSnapshot(
-            new ReadOnlyListAdapter<BridgeDeviceOptions>(devices),
+            new ReadOnlyCollection<BridgeDeviceOptions>(devices),
             TimeSpan.FromSeconds(Math.Max(10, o.DevicePollIntervalSeconds)));
     }
 }
