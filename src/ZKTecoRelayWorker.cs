@@ -37,8 +37,7 @@ public sealed class LocalDeviceSource : IDeviceSource
     // Enabled devices only, polled at least every 10 s (the cloud's relay config too).
     internal static DeviceSnapshot Snapshot(RelayWorkerOptions o)
     {
-        var devices = new List<BridgeDeviceOptions>();
-        devices.AddRange(o.Devices.Where(x => x.Enabled));
+        var devices = o.Devices.Where(x => x.Enabled).ToList();
         return new DeviceSnapshot(
             new ReadOnlyCollection<BridgeDeviceOptions>(devices),
             TimeSpan.FromSeconds(Math.Max(10, o.DevicePollIntervalSeconds)));
