@@ -26,16 +26,16 @@ public sealed class CloudDeviceSource : IDeviceSource
     public async Task<DeviceSnapshot> GetAsync(CancellationToken cancellationToken)
     {
         var relayKey = _options.Value.RelayKey;
-        string? json;
+        RelayWorkerOptions? config;
         try
         {
             using var request = new HttpRequestMessage(HttpMethod.Get, "api/relay/config");
             request.Headers.Add("X-Relay-Key", relayKey);
             using var response = await _http.SendAsync(request, cancellationToken);
             response.EnsureSuccessStatusCode();
-            json = await response.Content.ReadAsStringAsync(cancellationToken);
+            var json = await response.Content.ReadAsStringAsync(cancellationToken);
             // Only a config that parses replaces the cached one.
-            _ = JsonSerializer.Deserialize<RelayWorkerOptions>(json, JsonSerializerOptions.Web)
+            config = JsonSerializer.Deserialize<RelayWorkerOptions>(json, JsonSerializerOptions.Web)
                 ?? throw new JsonException("The relay config is empty.");
             _cache.Save(relayKey, json);
         }
@@ -43,11 +43,10 @@ public sealed class CloudDeviceSource : IDeviceSource
                                        && !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning("Could not fetch the relay config ({Error}) - using the cached one, if any.", ex.Message);
-            json = _cache.Load(relayKey)?.Config;
+            var cached = _cache.Load(relayKey)?.Config;
+            config = cached is null ? null : JsonSerializer.Deserialize<RelayWorkerOptions>(cached, JsonSerializerOptions.Web);
         }
 
-        return json is null
-            ? DeviceSnapshot.Empty
-            : LocalDeviceSource.Snapshot(JsonSerializer.Deserialize<RelayWorkerOptions>(json, JsonSerializerOptions.Web)!);
+        return config is null ? DeviceSnapshot.Empty : LocalDeviceSource.Snapshot(config);
     }
 }
